@@ -8,10 +8,8 @@ namespace TIAspNet
     /// <summary>
     /// Lives in the ASP.NET application domain and is reached across the domain boundary.
     /// </summary>
-    public sealed class Host : MarshalByRefObject
+    public sealed partial class Host : MarshalByRefObject
     {
-        static public String VersionString = "1.0.0.0";
-
         private String _appId;
         private String _appPath;
 

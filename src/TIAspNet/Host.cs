@@ -8,7 +8,7 @@ using TrafInsp;
 
 namespace TIAspNet
 {
-	internal class Host : MarshalByRefObject
+	public sealed partial class Host : MarshalByRefObject
 	{
 		public int		hostHandle;
 		public string	virtualPath;
@@ -27,12 +27,6 @@ namespace TIAspNet
 		public bool IsHosted()
 		{
 			return HostingEnvironment.IsHosted;
-		}
-
-		// Take forever to live.
-		public override object InitializeLifetimeService()
-		{
-			return null;
 		}
 
 		public void SimpleRequest(string webPage, string query, out byte[] response)
