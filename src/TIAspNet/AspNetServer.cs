@@ -149,8 +149,13 @@ namespace TIAspNet
 			Host host=(Host)FindHost(_hostHandle);
 			if ( host != null )
 			{
-				host.UnloadHost();
+				// Removed first: Remove calls the host's Equals, which would enter the unloading domain.
 				hostList.Remove(host);
+				// Under Mono the domain unloads at once and aborts every thread still in it: a
+				// thread of its own makes the call, so the caller's is never one of them.
+				System.Threading.Thread unload = new System.Threading.Thread(host.UnloadHost);
+				unload.Start();
+				unload.Join();
 				return true;
 			}
 			else

@@ -82,6 +82,9 @@ namespace TIAspNet
 					}
 				}
 			}
+			// Mono unloads the domain at once: the aborted requests leave DoRequest first.
+			for (int i = 0; i < 500 && requestList.Count > 0; i++)
+				System.Threading.Thread.Sleep(10);
 			System.Web.HttpRuntime.UnloadAppDomain();
 		}
 	}
