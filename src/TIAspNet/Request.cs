@@ -618,8 +618,16 @@ namespace TIAspNet
 
         public override void SendKnownResponseHeader(int index, string value)
         {
-            // Unlike the other forwarders, a failure here leaves Error and ErrorInfo unset.
-            _wwwSess.SendKnownResponseHeader(index, value);
+            try
+            {
+                _wwwSess.SendKnownResponseHeader(index, value);
+            }
+            catch (Exception e)
+            {
+                Error = e.Message;
+                ErrorInfo = "SendKnownResponseHeader()";
+                throw;
+            }
         }
 
         public override void SendUnknownResponseHeader(string name, string value)

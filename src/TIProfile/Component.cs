@@ -51,7 +51,7 @@ namespace TIProfile
 			if ( data != null )
 			{
 				byte[] newData = ms.ToArray();
-				modified = modified || !((newData != null) && newData.Equals(data));
+				modified = modified || !((newData != null) && System.Linq.Enumerable.SequenceEqual(newData, data));
 				data = newData;
 			}
 			else
