@@ -1,0 +1,2 @@
+<%@ Page Language="C#" %>
+<% System.IO.File.WriteAllText(Server.MapPath("sleeping"), ""); System.Threading.Thread.Sleep(30000); %>

@@ -1,0 +1,2 @@
+<%@ Page Language="C#" %>
+<% TrafInsp.Tracing.Trace(Request.QueryString["t"]); %>
