@@ -16,7 +16,7 @@ public class IdentityTests
 	[Fact]
 	public void AUserWhoIsNotSignedInHasNoRole()
 	{
-		Assert.Equal("False||apiNOT_AUTH||" + "|apiAll|False|True|True|False|False|False" + Host + "|True",
+		Assert.Equal("False||apiNOT_AUTH|||apiAll|False|True|True|False|False|False" + Host + "|True",
 			Web.Send("identity.aspx").Body);
 	}
 

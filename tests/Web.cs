@@ -19,7 +19,11 @@ static class Web
 	public static readonly string Folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app");
 	static readonly HttpListener listener = Listen();
 	static string prefix;
-	static readonly int firstHandle = Gateway.Gateway.StartHost(Server, Folder);
+
+	static Web()
+	{
+		Gateway.Gateway.StartHost(Server, Folder);
+	}
 
 	static HttpListener Listen()
 	{
@@ -33,7 +37,7 @@ static class Web
 	}
 
 	/// <summary>The handle of the application's host, started again after a test unloaded it.</summary>
-	public static int Handle { get { return firstHandle > 0 ? Server.StartHost("/", Folder) : 0; } }
+	public static int Handle { get { return Server.StartHost("/", Folder); } }
 
 	public class Result
 	{
