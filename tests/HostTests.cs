@@ -21,7 +21,7 @@ public class HostTests
 		string flag = Path.Combine(Web.Folder, "sleeping");
 		File.Delete(flag);
 		Task<Web.Result> sleeping = Task.Run(() => Web.Send(handle, "sleep.aspx"));
-		while (!File.Exists(flag))
+		while (!File.Exists(flag) && !sleeping.IsCompleted)
 			Thread.Sleep(50);
 
 		Assert.True(Web.Server.UnloadHost(handle));
