@@ -64,11 +64,12 @@ namespace TIAspNet
                 Error = e.Message;
                 ErrorInfo = "Request()";
             }
-            catch (Exception) 
+            catch (Exception e) 
             {
-                // Only exceptions caused by Abort are swallowed; any other failure still reaches
-                // the caller.
+                // Only exceptions caused by Abort are swallowed, the abort itself is reset so that it
+                // is not raised again; any other failure still reaches the caller.
                 if (!aborted) throw;
+                if (e is ThreadAbortException) Thread.ResetAbort();
             }
             Aborted = aborted;
         }
