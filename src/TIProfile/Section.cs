@@ -182,8 +182,7 @@ namespace TIProfile
     {
       // Clears first, so a reload drops every unsaved change held in memory.
       list.Clear();
-      // Stays false if the service returns no names or no data, so the next access calls the
-      // service again.
+      // Stays false if the service call or its reply fails, so the next access calls the service again.
       loaded = false;
       object n = null;
       object d = null;
@@ -203,9 +202,10 @@ namespace TIProfile
           if ((d1 != null) && (d1.Length > 0))
             new Component(this, names[i], d1);
         }
-        loaded = true;
         modified = false;
       }
+      // No names or no data is an empty section, loaded too, so components set before saving are kept.
+      loaded = true;
     }
 
     /// <summary>Reloads the section.</summary>

@@ -60,11 +60,11 @@ namespace Gateway
 		{
 			lock (sections)
 			{
+				// A section never stored answers with no names and no data.
 				Dictionary<string, byte[]> components;
-				if (!sections.TryGetValue(Key(tiUserPages, section), out components))
-					components = new Dictionary<string, byte[]>();
-				names = components.Keys.ToArray();
-				data = components.Values.Cast<object>().ToArray();
+				sections.TryGetValue(Key(tiUserPages, section), out components);
+				names = components == null ? null : components.Keys.ToArray();
+				data = components == null ? null : components.Values.Cast<object>().ToArray();
 				noSave = !SignedIn;
 			}
 		}
