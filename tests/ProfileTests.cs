@@ -8,6 +8,7 @@ public class ProfileTests
 	{
 		Assert.Equal("1|two|2|1|False|1|page", Web.Send("profile.aspx?do=save", "pat").Body);
 		Assert.Equal("1|two|2|1|False|1|page", Web.Send("profile.aspx", "pat").Body);
+		Assert.Equal("-1|two|1|two|False||page", Web.Send("profile.aspx?do=remove", "pat").Body);
 	}
 
 	[Fact]

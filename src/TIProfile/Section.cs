@@ -4,6 +4,8 @@ namespace TIProfile
   public class Section
   {
     internal System.Collections.ArrayList list;
+    // Names of components set to null since the last load or save; Save sends them with no data.
+    private System.Collections.ArrayList removed = new System.Collections.ArrayList();
     private string name;
     private bool modified;
     private bool loaded;
@@ -129,6 +131,7 @@ namespace TIProfile
         {
           if (value != null)
           {
+            removed.Remove(componentName);
             new Component(this, componentName, value);
             modified = true;
           }
@@ -142,7 +145,11 @@ namespace TIProfile
             modified = modified || c.modified;
           }
           else
+          {
             list.Remove(c);
+            removed.Add(componentName);
+            modified = true;
+          }
         }
       }
     }
@@ -182,6 +189,7 @@ namespace TIProfile
     {
       // Clears first, so a reload drops every unsaved change held in memory.
       list.Clear();
+      removed.Clear();
       // Stays false if the service call or its reply fails, so the next access calls the service again.
       loaded = false;
       object n = null;
@@ -229,12 +237,12 @@ namespace TIProfile
     {
       // Cleared before the empty check, so an empty section still counts as saved.
       modified = false;
-      if (list.Count == 0)
+      if (list.Count == 0 && removed.Count == 0)
         return;
       string[] names = null;
-      System.Array.Resize<string>(ref names, list.Count);
+      System.Array.Resize<string>(ref names, list.Count + removed.Count);
       object[] data = null;
-      System.Array.Resize<object>(ref data, list.Count);
+      System.Array.Resize<object>(ref data, list.Count + removed.Count);
       // Only changed components are sent. With 5 components of which 2 changed, both arrays shrink
       // from 5 to 2.
       int j = 0;
@@ -249,6 +257,14 @@ namespace TIProfile
           j++;
         }
       }
+      // A removed component is sent with empty data, which a load reads back as missing.
+      foreach (string r in removed)
+      {
+        names[j] = r;
+        data[j] = new byte[0];
+        j++;
+      }
+      removed.Clear();
       System.Array.Resize<string>(ref names, j);
       System.Array.Resize<object>(ref data, j);
       // Nothing is sent when no single component is flagged.

@@ -21,6 +21,10 @@ void Page_Load(object sender, EventArgs e)
 			s["b"] = "two";
 			s.Save();
 			break;
+		case "remove":
+			s["a"] = null;
+			s.Save();
+			break;
 		case "reload":
 			s["a"] = 99;
 			s.Reload();
