@@ -11,7 +11,7 @@ namespace TIAspNet
 	[Guid("6A4D3ED8-C937-3199-B283-130A60E43612")]
 	public class AspNetServer : IAspNetServer 
 	{
-		static int _hostHandle = 0;
+		static int lastHostHandle = 0;
 
 		private string _installPath;
 		private string aspNetVersion;
@@ -58,12 +58,12 @@ namespace TIAspNet
 
 		public int StartHost(string virtualPath, string physicalPath)
 		{
-			Host host=(Host)FindHost(virtualPath);
+			Host host=FindHost(virtualPath);
 			if ( host == null )
 			{
 				host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host),virtualPath,physicalPath);
-				_hostHandle++;
-				host.hostHandle = _hostHandle;
+				lastHostHandle++;
+				host.hostHandle = lastHostHandle;
 				host.virtualPath = virtualPath;
 				host.physicalPath = physicalPath;
 				hostList.Add(host);
@@ -104,7 +104,7 @@ namespace TIAspNet
 
 		public bool SimpleRequest(int _hostHandle, string webPage, string query, out byte[] response)
 		{
-			Host host=(Host)FindHost(_hostHandle);
+			Host host=FindHost(_hostHandle);
 			if ( host != null )
 			{
 				host.SimpleRequest(webPage,query,out response);
@@ -126,7 +126,7 @@ namespace TIAspNet
 
 			try
 			{
-				Host host=(Host)FindHost(_hostHandle);
+				Host host=FindHost(_hostHandle);
 				if ( host != null )
 				{
 					host.DoRequest(wwwSess,out Error,out ErrorInfo, out Aborted, out ThreadID);
@@ -146,7 +146,7 @@ namespace TIAspNet
 
 		public bool UnloadHost(int _hostHandle)
 		{
-			Host host=(Host)FindHost(_hostHandle);
+			Host host=FindHost(_hostHandle);
 			if ( host != null )
 			{
 				// Removed first: Remove calls the host's Equals, which would enter the unloading domain.
@@ -168,7 +168,7 @@ namespace TIAspNet
 
 		public bool Shutdown(int _hostHandle)
 		{
-			Host host=(Host)FindHost(_hostHandle);
+			Host host=FindHost(_hostHandle);
 			if ( host != null )
 			{
 				ApplicationManager applicationManager =  ApplicationManager.GetApplicationManager();
