@@ -561,25 +561,17 @@ namespace TIAspNet
         {
             try
             {
-                String s = string.Empty;
-
                 switch (name)
                 {
                     case "ALL_RAW":
-                        s = _wwwSess.GetAllRawHeaders();
-                        break;
+                        return _wwwSess.GetAllRawHeaders();
                     case "SERVER_PROTOCOL":
-                        s = _wwwSess.GetHttpVersion();
-                        break;
+                        return _wwwSess.GetHttpVersion();
                     case "SERVER_SOFTWARE":
-                        s = "TI-ASP.NET/" + Host.VersionString;
-                        break;
+                        return "TI-ASP.NET/" + Host.VersionString;
                     default:
-                        s = _wwwSess.GetServerVariable(name);
-                        break;
+                        return _wwwSess.GetServerVariable(name);
                 }
-
-                return s;
             }
             catch (Exception e)
             {

@@ -31,7 +31,7 @@ public sealed class Session
 	///<summary>Returns object or null, when object no found or when key is null or empty</summary>  
 	public object GetObject(string key) 
 	{
-		if ( ! (key != null && key != "") )
+		if ( string.IsNullOrEmpty(key) )
 			return null;
 		byte[] data;
 		if ( ! hostingRequest.SessGetObject(key, out data) )
@@ -48,7 +48,7 @@ public sealed class Session
 	/// Allowed types of object are values serializable by BinaryFormatter.</summary>  
 	public void SetObject(string key, object value) 
 	{
-		if ( ! (key != null && key != "") )
+		if ( string.IsNullOrEmpty(key) )
 			return;
 		
 		if ( value==null )
@@ -62,9 +62,7 @@ public sealed class Session
 
 		bf.Serialize(ms,value);
 
-		byte[] data = ms.ToArray();
-
-		hostingRequest.SessAddObject(key, data);
+		hostingRequest.SessAddObject(key, ms.ToArray());
 	}
 
 

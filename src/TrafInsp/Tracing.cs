@@ -8,8 +8,7 @@ public class Tracing
 {
 	static public void Trace(string trace)
 	{
-		TIAspNet.Request hostingRequest = TIIdentity.Current.hostingRequest;
-		hostingRequest.Trace(trace);
+		TIIdentity.Current.hostingRequest.Trace(trace);
 	}
 
 }
