@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
@@ -51,7 +52,7 @@ namespace TIProfile
 			if ( data != null )
 			{
 				byte[] newData = ms.ToArray();
-				modified = modified || !((newData != null) && System.Linq.Enumerable.SequenceEqual(newData, data));
+				modified = modified || !newData.SequenceEqual(data);
 				data = newData;
 			}
 			else

@@ -205,10 +205,10 @@ namespace TIProfile
           throw new System.Exception("GetProfileSection() - Incorrect data");
         for (int i = 0; i < names.Length; i++)
         {
-          byte[] d1 = (byte[])data[i];
+          byte[] componentData = (byte[])data[i];
           // Null or empty entries are skipped, so such a name reads back as missing (null).
-          if ((d1 != null) && (d1.Length > 0))
-            new Component(this, names[i], d1);
+          if ((componentData != null) && (componentData.Length > 0))
+            new Component(this, names[i], componentData);
         }
         modified = false;
       }
@@ -239,10 +239,8 @@ namespace TIProfile
       modified = false;
       if (list.Count == 0 && removed.Count == 0)
         return;
-      string[] names = null;
-      System.Array.Resize<string>(ref names, list.Count + removed.Count);
-      object[] data = null;
-      System.Array.Resize<object>(ref data, list.Count + removed.Count);
+      string[] names = new string[list.Count + removed.Count];
+      object[] data = new object[list.Count + removed.Count];
       // Only changed components are sent. With 5 components of which 2 changed, both arrays shrink
       // from 5 to 2.
       int j = 0;

@@ -49,9 +49,9 @@ namespace TrafInsp
 
 				ApplyAuthParams();
 			}
-			catch ( Exception E )
+			catch ( Exception e )
 			{
-				errorMessage = E.Message;
+				errorMessage = e.Message;
 				Clear();
 
 				throw;
@@ -166,8 +166,8 @@ namespace TrafInsp
 		{
 			get 
 			{
-				HttpWorkerRequest wsr = (HttpWorkerRequest)((IServiceProvider)HttpContext.Current).GetService(typeof(HttpWorkerRequest));
-				return wsr.GetServerVariable("TI_SERVER_NAME");
+				HttpWorkerRequest workerRequest = (HttpWorkerRequest)((IServiceProvider)HttpContext.Current).GetService(typeof(HttpWorkerRequest));
+				return workerRequest.GetServerVariable("TI_SERVER_NAME");
 			} 
 		}
 
@@ -176,8 +176,8 @@ namespace TrafInsp
 		{
 			get 
 			{
-				HttpWorkerRequest wsr = (HttpWorkerRequest)((IServiceProvider)HttpContext.Current).GetService(typeof(HttpWorkerRequest));
-				return	wsr.GetServerVariable("TI_VIEW_ALL_USER_SESS") == "1";
+				HttpWorkerRequest workerRequest = (HttpWorkerRequest)((IServiceProvider)HttpContext.Current).GetService(typeof(HttpWorkerRequest));
+				return	workerRequest.GetServerVariable("TI_VIEW_ALL_USER_SESS") == "1";
 			} 
 		}
 
@@ -186,8 +186,8 @@ namespace TrafInsp
 		{
 			get 
 			{
-				HttpWorkerRequest wsr = (HttpWorkerRequest)((IServiceProvider)HttpContext.Current).GetService(typeof(HttpWorkerRequest));
-				return	wsr.GetServerVariable("TI_EXT_REQ") == "1";
+				HttpWorkerRequest workerRequest = (HttpWorkerRequest)((IServiceProvider)HttpContext.Current).GetService(typeof(HttpWorkerRequest));
+				return	workerRequest.GetServerVariable("TI_EXT_REQ") == "1";
 			} 
 		}
 
