@@ -17,7 +17,7 @@ public sealed class Session
 	///<summary>Get current application session.</summary>  
 	public static Session	Current {get{return Request.GetHostingRequest().GetSession();}}
 
-	///<summary>Returns object or null, when object no found or when key is null or empty</summary>  
+	///<summary>Returns object or null, when object not found or when key is null or empty</summary>  
 	public object	this[string key]{
 		get{
 			return	GetObject(key);
@@ -28,7 +28,7 @@ public sealed class Session
 
 	}
 
-	///<summary>Returns object or null, when object no found or when key is null or empty</summary>  
+	///<summary>Returns object or null, when object not found or when key is null or empty</summary>  
 	public object GetObject(string key) 
 	{
 		if ( string.IsNullOrEmpty(key) )

@@ -93,7 +93,7 @@ namespace TIProfile
       return null;
     }
 
-    /// <summary>Return a component be an index</summary>
+    /// <summary>Return a component by an index</summary>
     public object this[int componentIndex]
     {
       get
@@ -105,7 +105,7 @@ namespace TIProfile
       }
     }
 
-    /// <summary>Set or get a component be a name</summary>
+    /// <summary>Set or get a component by a name</summary>
     public object this[string componentName]
     {
       get

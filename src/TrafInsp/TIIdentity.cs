@@ -161,7 +161,7 @@ namespace TrafInsp
 		///<summary>Value of %TI_ROOT_PATH% Request Server variable.</summary>  
 		public	string	TIRootPath				{get{return tiRootPath;}}
 
-		///<summary>Retuns value of %TI_SERVER_NAME% Request Server variable.</summary>  
+		///<summary>Returns value of %TI_SERVER_NAME% Request Server variable.</summary>  
 		public	string	TIServerName
 		{
 			get 
@@ -171,7 +171,7 @@ namespace TrafInsp
 			} 
 		}
 
-		///<summary>Retuns true, when user can view all sessions of any user</summary>  
+		///<summary>Returns true, when user can view all sessions of any user</summary>  
 		public	bool	ViewAllUserSess
 		{
 			get 
